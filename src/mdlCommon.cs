@@ -18,7 +18,7 @@ namespace WebUpdateT
 			try
 			{
 				strctMySubject.sInstallDirMain = StringType.FromObject(MyProject.Computer.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\LANRILOR\\XAM2010", "InstallDirMain", ""));
-				string sValue = StringType.FromObject(MyProject.Computer.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\LANRILOR\\XAM2010", "UseProxy", ""));
+				string sValue = StringType.FromObject(Operators.ConcatenateObject("", MyProject.Computer.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\LANRILOR\\XAM2010", "UseProxy", "")));
 				// An empty value means false. Otherwise only a case-insensitive "true" turns the
 				// proxy on, so any other text, such as "yes", counts as false.
 				pb_bUseProxy = BooleanType.FromObject(Interaction.IIf(Operators.CompareString(sValue, "", false) != 0, Operators.CompareString("true", sValue.ToLower(), false) == 0, false));
@@ -69,8 +69,8 @@ namespace WebUpdateT
 				}
 				strctMySubject.sSourceDir = StringType.FromObject(MyProject.Computer.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\LANRILOR\\XAM2010\\" + strctMySubject.sSubjectNameEN, "SourceDir", ""));
 				// Concatenating with "" turns a null result, returned when the key does not exist,
-				// into an empty string before conversion. The HKEY_CURRENT_USER reads use this,
-				// while the HKEY_LOCAL_MACHINE reads rely on the "" default alone.
+				// into an empty string before conversion. The HKEY_CURRENT_USER reads and UseProxy
+				// use this, while the other HKEY_LOCAL_MACHINE reads rely on the "" default alone.
 				strctMySubject.sDefTemplate = StringType.FromObject(Operators.ConcatenateObject("", MyProject.Computer.Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\LANRILOR\\XAM2010\\" + strctMySubject.sSubjectNameEN, "DefaultTemplate", "")));
 				sValue = StringType.FromObject(Operators.ConcatenateObject("", MyProject.Computer.Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\LANRILOR\\XAM2010\\" + strctMySubject.sSubjectNameEN, "IndexSelect", "")));
 				strctMySubject.sZenbunKensakuPreView = StringType.FromObject(Interaction.IIf(Operators.CompareString(sValue, "", false) != 0, sValue, "Normal"));
